@@ -180,6 +180,11 @@ namespace namStepperMotor
             _enuPckIncLocCmd = enuPckIncLocCmd;
         }
 
+        public void vExitStateMachineThreadX()
+        {
+            _bPckModStmThrExi = true;
+        }
+
         public void vSetComportNameX(string sComPorNam)
         {
             // The port is fixed at 38400 baud, 8 data bits, one stop bit, no parity and no

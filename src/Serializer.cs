@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.IO.Ports;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace namStepperMotor
@@ -18,6 +20,9 @@ namespace namStepperMotor
         }
 
         private SerialPort _oSerPor = new SerialPort();
+
+        private static readonly bool _bMono = Type.GetType("Mono.Runtime") != null;
+        private Thread _thrMonRxPmp;
 
         public clsSerializer()
         {
@@ -79,7 +84,8 @@ namespace namStepperMotor
             _oSerPor.Parity = portSettings.eParity;
             _oSerPor.Handshake = portSettings.eHandshake;
             // A threshold of 1 raises DataReceived as soon as a single byte is waiting.
-            _oSerPor.ReceivedBytesThreshold = 1;
+            // Mono's setter throws NotImplementedException; its getter already answers 1.
+            if (!_bMono) _oSerPor.ReceivedBytesThreshold = 1;
             _oSerPor.DtrEnable = true;
             _oSerPor.RtsEnable = true;
             // Removing the handler before adding it keeps repeated calls from attaching it twice,
@@ -96,6 +102,29 @@ namespace namStepperMotor
                 // Any open failure is rethrown as a generic exception, and the inner exception is
                 // lost.
                 throw new Exception("F91 Comport opening error");
+            }
+
+            // Mono's SerialPort never raises DataReceived, so a thread of our own drains the port.
+            if (_bMono && _thrMonRxPmp == null)
+            {
+                _thrMonRxPmp = new Thread(vMonoRxPumpThrExe) { IsBackground = true };
+                _thrMonRxPmp.Start();
+            }
+        }
+
+        private void vMonoRxPumpThrExe()
+        {
+            while (true)
+            {
+                try
+                {
+                    if (_oSerPor.IsOpen && _oSerPor.BytesToRead > 0) DataReceivedEventHandler(_oSerPor, null);
+                    else Thread.Sleep(1);
+                }
+                // The port may be closed under this thread by a second vF91InitSerialPort; the
+                // loop carries on and reads the reopened port.
+                catch (InvalidOperationException) { }
+                catch (IOException) { }
             }
         }
 

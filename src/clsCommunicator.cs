@@ -102,6 +102,16 @@ namespace namStepperMotor
             }
         }
 
+        /// <summary>
+        /// Ends this state machine's thread and the packer's, so that closing the window can end the
+        /// process.
+        /// </summary>
+        public void vExitStateMachineThreadX()
+        {
+            _bComModStmThrExi = true;
+            _clsPck.vExitStateMachineThreadX();
+        }
+
         public void vSetComportNameX(string sComPorNam)
         {
             _clsPck.vSetComportNameX(sComPorNam);

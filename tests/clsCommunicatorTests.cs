@@ -15,6 +15,7 @@ namespace namStepperMotor
     /// </summary>
     public class clsCommunicatorTests : IDisposable
     {
+        private readonly string _sDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly Process _oSocat;
         private readonly clsCommunicator _clsCom = new clsCommunicator();
         private readonly SerialPort _oBrdPor;
@@ -22,16 +23,15 @@ namespace namStepperMotor
 
         public clsCommunicatorTests()
         {
-            string sDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(sDir);
-            _oSocat = Process.Start("socat", $"pty,raw,echo=0,link={sDir}/A pty,raw,echo=0,link={sDir}/B");
+            Directory.CreateDirectory(_sDir);
+            _oSocat = Process.Start("socat", $"pty,raw,echo=0,link={_sDir}/A pty,raw,echo=0,link={_sDir}/B");
             Stopwatch oWait = Stopwatch.StartNew();
-            while (!(File.Exists(sDir + "/A") && File.Exists(sDir + "/B")) && oWait.ElapsedMilliseconds < 5000) Thread.Sleep(10);
+            while (!(File.Exists(_sDir + "/A") && File.Exists(_sDir + "/B")) && oWait.ElapsedMilliseconds < 5000) Thread.Sleep(10);
 
             // The packer reuses its array, so each frame is copied at its own length.
             _clsCom.sktF61RxMsgOut = yaRxMsg => _qRxMsg.Add(new ArraySegment<byte>(yaRxMsg, 0, 4 + yaRxMsg[3]).ToArray());
-            _clsCom.vSetComportNameX(sDir + "/A");
-            _oBrdPor = new SerialPort(sDir + "/B", 38400) { ReadTimeout = 2000 };
+            _clsCom.vSetComportNameX(_sDir + "/A");
+            _oBrdPor = new SerialPort(_sDir + "/B", 38400) { ReadTimeout = 2000 };
             _oBrdPor.Open();
         }
 
@@ -40,6 +40,7 @@ namespace namStepperMotor
             _clsCom.vExitStateMachineThreadX();
             _oBrdPor.Close();
             _oSocat.Kill();
+            Directory.Delete(_sDir, true);
         }
 
         private byte[] yaReadFromBoardPort(int iLen)

@@ -124,7 +124,8 @@ namespace namStepperMotor
                 // The port may be closed under this thread by a second vF91InitSerialPort; the
                 // loop carries on and reads the reopened port.
                 catch (InvalidOperationException) { }
-                catch (IOException) { }
+                // A far end that hung up fails every read, so the port is closed until reopened.
+                catch (IOException) { _oSerPor.Close(); }
             }
         }
 

@@ -32,6 +32,12 @@ namespace namStepperMotor
 
         private byte[] _yaRxMsg;
 
+        // It times the frame in progress across passes of the state machine.
+        private readonly Stopwatch _oRxMsgRcgLtg = new Stopwatch();
+        // The buffer, its index and the flags are shared by the serial event thread and the state
+        // machine thread.
+        private readonly object _oRxMsgBufLck = new object();
+
         private dgtRxMessage _sktF81RxMsgOut;
 
         public clsPacker()
@@ -58,13 +64,8 @@ namespace namStepperMotor
             while (!_bPckModStmThrExi) vPackerModuleStateMachineExecutor();
         }
 
-        /// <summary>
-        /// The stopwatch is created again on every pass through this method.
-        /// </summary>
         private void vPackerModuleStateMachineExecutor()
         {
-            Stopwatch oRxMsgRcgLtg = new Stopwatch();
-
             switch (_enuPckModStmSte)
             {
                 case TenuPckModStmSte.UNDEFINED:
@@ -77,29 +78,32 @@ namespace namStepperMotor
                     if (_bFstMsgRxBytSgn)
                     {
                         _bFstMsgRxBytSgn = false;
-                        oRxMsgRcgLtg.Start();
+                        _oRxMsgRcgLtg.Restart();
                         _enuPckModStmSte = TenuPckModStmSte.WAITING_FOR_LAST_INCOMING_RX_MESSAGE_BYTE;
                     }
 
                     break;
                 case TenuPckModStmSte.WAITING_FOR_LAST_INCOMING_RX_MESSAGE_BYTE:
-                    // After 100 ms with no complete frame, the partial frame is dropped and the
-                    // index rewinds so that the next byte is read as a header.
-                    if (oRxMsgRcgLtg.ElapsedMilliseconds > 100)
+                    lock (_oRxMsgBufLck)
                     {
-                        _bFstMsgRxBytSgn = false;
-                        _bLstMsgRxBytSgn = false;
-                        _yRxMsgBufIdx = 0;
-                        _enuPckModStmSte = TenuPckModStmSte.RX_MESSAGE_TIMEOUT_OCCURRED;
-                    }
+                        // After 100 ms with no complete frame, the partial frame is dropped and the
+                        // index rewinds so that the next byte is read as a header.
+                        if (_oRxMsgRcgLtg.ElapsedMilliseconds > 100)
+                        {
+                            _bFstMsgRxBytSgn = false;
+                            _bLstMsgRxBytSgn = false;
+                            _yRxMsgBufIdx = 0;
+                            _enuPckModStmSte = TenuPckModStmSte.RX_MESSAGE_TIMEOUT_OCCURRED;
+                        }
 
-                    // This is checked after the timeout, so a frame that ends in the same pass
-                    // still wins and its state overwrites the timeout state.
-                    if (_bLstMsgRxBytSgn)
-                    {
-                        _bLstMsgRxBytSgn = false;
-                        _yRxMsgBufIdx = 0;
-                        _enuPckModStmSte = TenuPckModStmSte.EVALUATING_INCOMING_COMMAND;
+                        // The timeout clears this flag, so a frame that took longer than 100 ms is
+                        // dropped even if it has just ended.
+                        if (_bLstMsgRxBytSgn)
+                        {
+                            _bLstMsgRxBytSgn = false;
+                            _yRxMsgBufIdx = 0;
+                            _enuPckModStmSte = TenuPckModStmSte.EVALUATING_INCOMING_COMMAND;
+                        }
                     }
 
                     break;
@@ -109,10 +113,17 @@ namespace namStepperMotor
                 case TenuPckModStmSte.EVALUATING_INCOMING_COMMAND:
                     // The buffer is passed on only if its checksum matches. Either way the state
                     // machine goes back to waiting for a new frame.
-                    if (bCheckForValidChecksumInMessageX(_yaRxMsgBuf))
-                        vSendRxMessageToOutputSocket(_yaRxMsgBuf);
+                    lock (_oRxMsgBufLck)
+                    {
+                        if (bCheckForValidChecksumInMessageX(_yaRxMsgBuf))
+                            vSendRxMessageToOutputSocket(_yaRxMsgBuf);
 
-                    _enuPckModStmSte = TenuPckModStmSte.WAITING_FOR_FIRST_INCOMING_RX_MESSAGE_BYTE;
+                        _enuPckModStmSte = TenuPckModStmSte.WAITING_FOR_FIRST_INCOMING_RX_MESSAGE_BYTE;
+                        // The next frame's bytes, held back in the data handler, may now fill the
+                        // buffer.
+                        Monitor.PulseAll(_oRxMsgBufLck);
+                    }
+
                     break;
                 case TenuPckModStmSte.CALL_DEVELOPER:
                     _enuPckModStmSte = TenuPckModStmSte.CALL_DEVELOPER;
@@ -125,49 +136,56 @@ namespace namStepperMotor
 
         private void vF81RxModeIncomingDataHandler(byte yRxMsgByte)
         {
-            // Store the byte before the index checks, so a byte that breaks the header still lands
-            // in slot 0 or 1 and is simply overwritten by the next byte.
-            _yaRxMsgBuf[_yRxMsgBufIdx] = yRxMsgByte;
-            switch (_yRxMsgBufIdx)
+            lock (_oRxMsgBufLck)
             {
-                case clsUnPackerConstants.cyMsgHdrOneIdx:
-                    if (yRxMsgByte != 255)
-                        _yRxMsgBufIdx = 255; //Fail: Does not match with message header byte one
-                    break;
-                case clsUnPackerConstants.HeaderTwoIndex:
-                    if (yRxMsgByte != 245)
-                        _yRxMsgBufIdx = 255; //Fail: Does not match with message header byte two
-                    break;
-                case clsUnPackerConstants.cyMsgMsgLenIdx:
-                    // The checksum index is 4 plus the length byte minus one. For example, a
-                    // length of 5 puts the checksum at index 8, the last byte of a 9-byte frame.
-                    _yRxMsgCsmIdx = Convert.ToByte(clsUnPackerConstants.iNumOfPkgFraChr);
-                    // This is byte arithmetic, so a length byte above 251 wraps around and gives a
-                    // small checksum index.
-                    _yRxMsgCsmIdx += yRxMsgByte;
-                    _yRxMsgCsmIdx--;
-                    break;
-                default:
-                    // Only bytes after the length byte can end a frame, so the checksum index is
-                    // never compared before the length byte has set it.
-                    if (_yRxMsgBufIdx > clsUnPackerConstants.cyMsgMsgLenIdx)
-                        if (_yRxMsgBufIdx == _yRxMsgCsmIdx)
-                        {
-                            // 255 wraps to 0 on the increment, so the next frame starts at slot 0.
-                            // Setting both flags lets the state machine accept the frame whichever
-                            // waiting state it is in.
-                            _yRxMsgBufIdx = 255;
-                            _bLstMsgRxBytSgn = true;
-                            _bFstMsgRxBytSgn = true;
-                        }
+                // A frame that has ended stays in the buffer until the state machine has checked it,
+                // so the next frame's bytes wait here.
+                while (_bLstMsgRxBytSgn || _enuPckModStmSte == TenuPckModStmSte.EVALUATING_INCOMING_COMMAND)
+                    Monitor.Wait(_oRxMsgBufLck);
 
-                    break;
+                // Store the byte before the index checks, so a byte that breaks the header still lands
+                // in slot 0 or 1 and is simply overwritten by the next byte.
+                _yaRxMsgBuf[_yRxMsgBufIdx] = yRxMsgByte;
+                switch (_yRxMsgBufIdx)
+                {
+                    case clsUnPackerConstants.cyMsgHdrOneIdx:
+                        if (yRxMsgByte != 255)
+                            _yRxMsgBufIdx = 255; //Fail: Does not match with message header byte one
+                        else
+                            _bFstMsgRxBytSgn = true; // The state machine times the frame from here.
+                        break;
+                    case clsUnPackerConstants.HeaderTwoIndex:
+                        if (yRxMsgByte != 245)
+                            _yRxMsgBufIdx = 255; //Fail: Does not match with message header byte two
+                        break;
+                    case clsUnPackerConstants.cyMsgMsgLenIdx:
+                        // The checksum index is 4 plus the length byte minus one. For example, a
+                        // length of 5 puts the checksum at index 8, the last byte of a 9-byte frame.
+                        _yRxMsgCsmIdx = Convert.ToByte(clsUnPackerConstants.iNumOfPkgFraChr);
+                        // This is byte arithmetic, so a length byte above 251 wraps around and gives a
+                        // small checksum index.
+                        _yRxMsgCsmIdx += yRxMsgByte;
+                        _yRxMsgCsmIdx--;
+                        break;
+                    default:
+                        // Only bytes after the length byte can end a frame, so the checksum index is
+                        // never compared before the length byte has set it.
+                        if (_yRxMsgBufIdx > clsUnPackerConstants.cyMsgMsgLenIdx)
+                            if (_yRxMsgBufIdx == _yRxMsgCsmIdx)
+                            {
+                                // 255 wraps to 0 on the increment, so the next frame starts at slot 0.
+                                _yRxMsgBufIdx = 255;
+                                _bLstMsgRxBytSgn = true;
+                            }
+
+                        break;
+                }
+
+                _yRxMsgBufIdx++;
+                // The buffer holds 20 bytes. A frame whose end is not found wraps here and overwrites
+                // from slot 0.
+                if (_yRxMsgBufIdx >= 20) _yRxMsgBufIdx = 0;
             }
-
-            _yRxMsgBufIdx++;
-            // The buffer holds 20 bytes. A frame whose end is not found wraps here and overwrites
-            // from slot 0.
-            if (_yRxMsgBufIdx >= 20) _yRxMsgBufIdx = 0;
         }
 
         private void evtReceivePackageTimeoutHandler(object sender, EventArgs e)

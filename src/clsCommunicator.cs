@@ -12,7 +12,7 @@ namespace namStepperMotor
         /// </summary>
         public delegate void dgtRxMessage(byte[] yaRxMsg);
 
-        private readonly System.Windows.Forms.Timer tmrDbgSndInsDly;
+        private readonly System.Windows.Forms.Timer tmrComModStmClk;
         private TenuComModStmSte _enuComModStmSte;
         private bool _bComModStmThrExi;
         private Thread _thrComModStmExe;
@@ -47,10 +47,10 @@ namespace namStepperMotor
         /// </summary>
         public clsCommunicator()
         {
-            tmrDbgSndInsDly = new System.Windows.Forms.Timer();
-            tmrDbgSndInsDly.Enabled = false;
-            tmrDbgSndInsDly.Interval = cstCommunicator.iomModStmTmrTmoMsc;
-            tmrDbgSndInsDly.Tick += tmrComModStmClk_Tick;
+            tmrComModStmClk = new System.Windows.Forms.Timer();
+            tmrComModStmClk.Enabled = false;
+            tmrComModStmClk.Interval = cstCommunicator.iomModStmTmrTmoMsc;
+            tmrComModStmClk.Tick += tmrComModStmClk_Tick;
 
             _enuComModStmSte = TenuComModStmSte.UNDEFINED;
             _enuComIncLocCmd = TenuComIncLocCmd.NONE;

@@ -154,7 +154,7 @@ namespace namStepperMotor
                         else
                             _bFstMsgRxBytSgn = true; // The state machine times the frame from here.
                         break;
-                    case clsUnPackerConstants.HeaderTwoIndex:
+                    case clsUnPackerConstants.cyMsgHdrTwoIdx:
                         if (yRxMsgByte != 245)
                             _yRxMsgBufIdx = 255; //Fail: Does not match with message header byte two
                         break;
@@ -221,7 +221,7 @@ namespace namStepperMotor
             // Convert.ToByte throws if the data is longer than 252 bytes.
             byte yMsgLen = Convert.ToByte(baRegDta.Length + 3);
             baTxMsg[clsUnPackerConstants.cyMsgHdrOneIdx] = 255;
-            baTxMsg[clsUnPackerConstants.HeaderTwoIndex] = 255;
+            baTxMsg[clsUnPackerConstants.cyMsgHdrTwoIdx] = 255;
             baTxMsg[clsUnPackerConstants.cyMsgSlvAddIdx] = ySlvAdd;
             baTxMsg[clsUnPackerConstants.cyMsgMsgLenIdx] = yMsgLen;
             baTxMsg[clsUnPackerConstants.cyMsgInsTypIdx] = Convert.ToByte(eInstructionType);
@@ -315,7 +315,7 @@ namespace namStepperMotor
         public const byte yNumOfPkgDtaChrMax = 20;
         public const byte NofBitsPerByte = 8;
         public const byte cyMsgHdrOneIdx = 0;
-        public const byte HeaderTwoIndex = 1;
+        public const byte cyMsgHdrTwoIdx = 1;
         public const byte cyMsgSlvAddIdx = 2;
         public const byte cyMsgMsgLenIdx = 3;
         public const byte cyMsgInsTypIdx = 4;

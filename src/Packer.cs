@@ -161,7 +161,7 @@ namespace namStepperMotor
                     case clsUnPackerConstants.cyMsgMsgLenIdx:
                         // The checksum index is 4 plus the length byte minus one. For example, a
                         // length of 5 puts the checksum at index 8, the last byte of a 9-byte frame.
-                        _yRxMsgCsmIdx = Convert.ToByte(clsUnPackerConstants.iNumOfPkgFraChr);
+                        _yRxMsgCsmIdx = clsUnPackerConstants.iNumOfPkgFraChr;
                         // This is byte arithmetic, so a length byte above 251 wraps around and gives a
                         // small checksum index.
                         _yRxMsgCsmIdx += yRxMsgByte;
@@ -225,7 +225,7 @@ namespace namStepperMotor
             baTxMsg[clsUnPackerConstants.cyMsgSlvAddIdx] = ySlvAdd;
             baTxMsg[clsUnPackerConstants.cyMsgMsgLenIdx] = yMsgLen;
             baTxMsg[clsUnPackerConstants.cyMsgInsTypIdx] = Convert.ToByte(eInstructionType);
-            baTxMsg[clsUnPackerConstants.cyMsgRegNumIdx] = Convert.ToByte(yRegNum);
+            baTxMsg[clsUnPackerConstants.cyMsgRegNumIdx] = yRegNum;
             switch (eInstructionType)
             {
                 case TeInstructionType.e_rx_msg_cmd_type_command:

@@ -19,7 +19,7 @@ namespace namStepperMotor
             set => _sktF91DtaOut = value;
         }
 
-        private SerialPort _oSerPor = new SerialPort();
+        private SerialPort _oSerPor;
 
         private static readonly bool _bMono = Type.GetType("Mono.Runtime") != null;
         private Thread _thrMonRxPmp;
@@ -135,8 +135,7 @@ namespace namStepperMotor
             // to the frame assembler.
             while (_oSerPor.BytesToRead > 0)
             {
-                byte yRxChr = (byte)_oSerPor.ReadByte();
-                vF91RxModeOutgoingDataHandler(yRxChr);
+                vF91RxModeOutgoingDataHandler((byte)_oSerPor.ReadByte());
             }
         }
 
